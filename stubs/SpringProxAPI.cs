@@ -173,20 +173,16 @@ namespace SpringProxAPI
 		// Selects the first card of that type that is not halted; a halted card whose line has left the file is forgotten.
 		static short Select(string type)
 		{
-			List<string[]> lines = Lines();
 			HashSet<string> present = new HashSet<string>();
-			foreach (string[] f in lines) present.Add(string.Join(" ", f));
-			halted.IntersectWith(present);
 			selected = null;
-			foreach (string[] f in lines)
+			foreach (string[] f in Lines())
 			{
-				if (f[0] == type && !halted.Contains(string.Join(" ", f)))
-				{
-					selected = f;
-					return 0;
-				}
+				string key = string.Join(" ", f);
+				present.Add(key);
+				if (selected == null && f[0] == type && !halted.Contains(key)) selected = f;
 			}
-			return NoCard;
+			halted.IntersectWith(present);
+			return selected == null ? NoCard : (short) 0;
 		}
 
 		// Writes the bytes of a hex string into dest, as many as it holds; returns their count.
