@@ -342,11 +342,11 @@ namespace SproxTool
 		private void tmrWork_Tick(object sender, System.EventArgs e)
 		{
 			short rc;
-			byte[] ats = new byte[2];
+			byte[] atq = new byte[2];
 			byte[] atqb = new byte[11];
-			byte[] atqa = new byte[12];
+			byte[] uid = new byte[12];
 			byte[] sak = new byte[1];
-			byte[] atr = new byte[32];
+			byte[] ats = new byte[32];
 			byte _len=0;
 
 			if (ReaderActive && !ReaderPaused)
@@ -379,21 +379,21 @@ namespace SproxTool
 						Dialog("", rc);
 					}
 
-					_len = (byte) atqa.Length;
-					rc = SpringProxAPI.SPROX.A_SelectIdle(ats, atqa, ref _len, sak);
+					_len = (byte) uid.Length;
+					rc = SpringProxAPI.SPROX.A_SelectIdle(atq, uid, ref _len, sak);
 					if (rc == 0)
 					{
 						Dialog("Type A card :", 0);
-						Dialog(ToHex(atqa, _len) + " " + ToHex(ats, 2, true) + " " + ToHex(sak, 1), 0);
+						Dialog(ToHex(uid, _len) + " " + ToHex(atq, 2, true) + " " + ToHex(sak, 1), 0);
 
 						if (cbTCL.Checked && ((sak[0] & 0x20) != 0))
 						{
-							_len = (byte) atr.Length;
-							rc = SpringProxAPI.SPROX.TclA_GetAts(0xFF, atr, ref _len);
+							_len = (byte) ats.Length;
+							rc = SpringProxAPI.SPROX.TclA_GetAts(0xFF, ats, ref _len);
 							if (rc == 0)
 							{
 								Dialog("T=CL ATS :", 0);
-								Dialog(ToHex(atr, _len), 0);
+								Dialog(ToHex(ats, _len), 0);
 							}
 							SpringProxAPI.SPROX.Tcl_Deselect(0xFF);
 						}
